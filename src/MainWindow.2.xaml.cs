@@ -20,7 +20,7 @@ namespace RestaurantePro.Windows;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class StockEditorPanel
+    private sealed partial class StockDialogState
     {
         public void RefreshStockSummary()
         {

@@ -856,13 +856,13 @@ public partial class MainWindow : Window
 
         public System.Windows.Controls.DataGrid table;
 
-        public MainWindow owner;
+        public MainWindow vc;
 
         public System.Windows.Controls.TextBox movementBox;
 
         public System.Windows.Controls.TextBox reasonBox;
 
-        internal void ShowProduct(MainWindow.ProductTile product)
+        internal void SyncFieldsFromProduct(MainWindow.ProductTile product)
         {
             this.qtyBox.Text = product.StockQuantity.ToString("N0", MainWindow.Brazil);
             this.minBox.Text = product.MinimumStock.ToString("N0", MainWindow.Brazil);

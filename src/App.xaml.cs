@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RestaurantePro.Windows;
+
+public partial class App : Application
+{
+}
