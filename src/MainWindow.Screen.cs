@@ -29,6 +29,16 @@ public partial class MainWindow
         LoadStore();
         ModeList.ItemsSource = new[] { "Mesas", "Delivery" };
         ModeList.SelectedItem = "Mesas";
+        foreach (var (label, open) in new (string, Action)[]
+                 {
+                     ("Criar mesas", ShowCreateTablesDialog), ("Buscar produto", ShowProductSearchDialog),
+                     ("Produtos", ShowProductEditorDialog), ("Estoque", ShowStockDialog),
+                     ("Pagamento", ShowPaymentDialog), ("Transferir", ShowTransferDialog)
+                 })
+        {
+            ButtonBar.Children.Add(ActionButton(label, (_, _) => open()));
+        }
+
         FilterProducts();
         RefreshTotals();
     }
@@ -100,7 +110,7 @@ public partial class MainWindow
 
     public static StackPanel Labeled(string label, UIElement control) => new()
     {
-        Margin = new Thickness(0, 0, 0, 6),
+        Margin = new Thickness(0, 0, 8, 6),
         Children = { new TextBlock { Text = label }, control }
     };
 
