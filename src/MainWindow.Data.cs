@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -137,7 +138,7 @@ public partial class MainWindow
         public List<CustomerRecord> Customers { get; set; } = new();
         public List<TableTile> Tables { get; set; } = new();
         public List<TableTile> DeliveryTiles { get; set; } = new();
-        public List<CashMovement> CashMovements { get; set; } = new();
+        public ObservableCollection<CashMovement> CashMovements { get; set; } = new();
         public decimal CashTotal { get; set; }
         public bool CashOpen { get; set; }
         public string CurrentUser { get; set; } = "";
@@ -149,7 +150,7 @@ public partial class MainWindow
     public List<CustomerRecord> Customers { get; private set; } = new();
     public List<TableTile> Tables { get; private set; } = new();
     public List<TableTile> DeliveryTiles { get; private set; } = new();
-    public List<CashMovement> CashMovements { get; private set; } = new();
+    public ObservableCollection<CashMovement> CashMovements { get; private set; } = new();
     private decimal _cashTotal;
     private bool _cashOpen;
     private string _currentUser = "";

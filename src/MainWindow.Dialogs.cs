@@ -242,4 +242,172 @@ public partial class MainWindow
             panel.SelectedDestination, panel.TransferButton);
         dialog.ShowDialog();
     }
+
+    private void ShowDeliveryDialog()
+    {
+        var dialog = NewDialog("Novo delivery");
+        var state = new DeliveryDialogState
+        {
+            orderType = "ENTREGA",
+            typeButtons = new(),
+            feeBox = new TextBox { Text = "0,00" },
+            printSize = "PEQUENO",
+            sizeButtons = new(),
+            printCard = new Border { BorderThickness = new Thickness(2), Padding = new Thickness(10), Cursor = Cursors.Hand },
+            autoPrint = true,
+            printTitle = new TextBlock { FontWeight = FontWeights.Bold },
+            printHint = new TextBlock(),
+            cpfBox = new TextBox(),
+            phoneBox = new TextBox(),
+            nameBox = new TextBox(),
+            addressBox = new TextBox(),
+            districtBox = new TextBox(),
+            notesBox = new TextBox(),
+            owner = this,
+            driverBox = new ComboBox { ItemsSource = Users.Select(user => user.Name).ToList() },
+            dialog = dialog
+        };
+        foreach (var type in new[] { "ENTREGA", "RETIRADA" })
+        {
+            state.typeButtons.Add(ActionButton(type, new OrderTypeChoice { type = type, dialogState = state }.OnClick));
+        }
+
+        foreach (var size in new[] { "PEQUENO", "GRANDE" })
+        {
+            state.sizeButtons.Add(ActionButton(size, new PrintSizeChoice { size = size, dialogState = state }.OnClick));
+        }
+
+        state.printCard.Child = Stack(state.printTitle, state.printHint);
+        state.printCard.MouseLeftButtonUp += state.OnPrintCardClick;
+        dialog.Content = Stack(Row(state.typeButtons.ToArray()), Labeled("Taxa de entrega", state.feeBox),
+            Row(state.sizeButtons.ToArray()), state.printCard,
+            ActionButton("Buscar cliente", state.OnPickCustomerClick), Labeled("CPF", state.cpfBox),
+            Labeled("Telefone", state.phoneBox), Labeled("Nome", state.nameBox), Labeled("Endereco", state.addressBox),
+            Labeled("Bairro", state.districtBox), Labeled("Observacoes", state.notesBox), Labeled("Entregador", state.driverBox),
+            ActionButton("Criar pedido", state.OnCreateClick));
+        state.UpdatePrintCard();
+        HighlightChoiceButtons(state.typeButtons, state.orderType);
+        HighlightChoiceButtons(state.sizeButtons, state.printSize);
+        dialog.ShowDialog();
+    }
+
+    private void ShowCustomersDialog()
+    {
+        var dialog = NewDialog("Clientes");
+        var panel = new CustomerEditorPanel
+        {
+            cpfBox = new TextBox(),
+            NameBox = new TextBox(),
+            phoneBox = new TextBox(),
+            AddressBox = new TextBox(),
+            DistrictBox = new TextBox(),
+            notesBox = new TextBox(),
+            customersList = new ListBox { ItemsSource = Customers, Height = 420, Width = 340 },
+            Owner = this
+        };
+        panel.customersList.SelectionChanged += panel.CustomersList_OnSelectionChanged;
+        var form = Stack(Labeled("CPF", panel.cpfBox), Labeled("Nome", panel.NameBox), Labeled("Telefone", panel.phoneBox),
+            Labeled("Endereco", panel.AddressBox), Labeled("Bairro", panel.DistrictBox), Labeled("Observacoes", panel.notesBox),
+            Row(ActionButton("Novo", panel.NewCustomer_OnClick), ActionButton("Salvar", panel.SaveCustomer_OnClick)));
+        form.Width = 340;
+        dialog.Content = Row(Stack(panel.customersList), form);
+        dialog.ShowDialog();
+    }
+
+    private void ShowUsersDialog()
+    {
+        var dialog = NewDialog("Usuarios");
+        var state = new UsersDialogState
+        {
+            nameBox = new TextBox(),
+            pinBox = new TextBox(),
+            roleBox = new ComboBox { ItemsSource = new[] { "GERENTE", "CAIXA", "GARCOM" } },
+            masterBox = new CheckBox { Content = "Master (todas as permissoes)" },
+            transferBox = new CheckBox { Content = "Transferir" },
+            cancelBox = new CheckBox { Content = "Cancelar" },
+            discountBox = new CheckBox { Content = "Desconto" },
+            productsBox = new CheckBox { Content = "Produtos" },
+            reportsBox = new CheckBox { Content = "Relatorios" },
+            cashBox = new CheckBox { Content = "Caixa" },
+            usersList = new ListBox { ItemsSource = Users, Height = 360, Width = 300 },
+            owner = this
+        };
+        state.usersList.SelectionChanged += state.OnUserSelected;
+        var form = Stack(Labeled("Nome", state.nameBox), Labeled("PIN", state.pinBox), Labeled("Funcao", state.roleBox),
+            state.masterBox, state.transferBox, state.cancelBox, state.discountBox, state.productsBox, state.reportsBox, state.cashBox,
+            ActionButton("Salvar", state.OnSaveClick));
+        form.Width = 300;
+        dialog.Content = Row(Stack(state.usersList), form);
+        dialog.ShowDialog();
+    }
+
+    private void ShowStaffDialog()
+    {
+        var dialog = NewDialog("Equipe");
+        var panel = new StaffManagerPanel
+        {
+            Owner = this,
+            StaffList = new ListBox { Height = 360, Width = 300 },
+            NameBox = new TextBox(),
+            NumberBox = new TextBox(),
+            PasswordBox = new PasswordBox(),
+            RoleBox = new ComboBox { ItemsSource = new[] { "GARCOM", "CAIXA", "GERENTE" } },
+            Status = new TextBlock { Foreground = RedText }
+        };
+        panel.StaffList.SelectionChanged += panel.StaffList_OnSelectionChanged;
+        var form = Stack(Labeled("Nome", panel.NameBox), Labeled("Numero", panel.NumberBox), Labeled("Senha", panel.PasswordBox),
+            Labeled("Funcao", panel.RoleBox), panel.Status,
+            Row(ActionButton("Novo", panel.New_OnClick), ActionButton("Salvar", panel.Save_OnClick)));
+        form.Width = 300;
+        dialog.Content = Row(Stack(panel.StaffList), form);
+        panel.RefreshStaffList();
+        dialog.ShowDialog();
+    }
+
+    private void ShowCashDialog()
+    {
+        var dialog = NewDialog("Caixa");
+        var panel = new CashCountPanel
+        {
+            Owner = this,
+            AmountBox = new TextBox(),
+            ReasonBox = new TextBox(),
+            TotalText = new TextBlock { FontSize = 20, FontWeight = FontWeights.Bold, Text = Money(_cashTotal) },
+            List = new ListBox { ItemsSource = CashMovements, Height = 300, Width = 460 }
+        };
+        panel.Close = ActionButton(IsCashOpen() ? "F10 Fechar caixa" : "F10 Abrir caixa", panel.CloseCash_OnClick);
+        dialog.Content = Stack(panel.TotalText, Labeled("Valor", panel.AmountBox), Labeled("Motivo", panel.ReasonBox),
+            Row(ActionButton("Entrada", panel.Entry_OnClick), ActionButton("Retirada", panel.Withdraw_OnClick), panel.Close),
+            panel.List);
+        dialog.ShowDialog();
+    }
+
+    private sealed partial class StaffManagerPanel
+    {
+        public void Save_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(NameBox.Text))
+            {
+                Status.Text = "Informe o nome do funcionario.";
+                NameBox.Focus();
+                return;
+            }
+
+            var number = ParseInt(NumberBox.Text, Owner.GetNextStaffNumber());
+            var user = Owner.Users.FirstOrDefault(item => item.Number == number);
+            if (user is null)
+            {
+                user = new UserAccount { Number = number };
+                Owner.Users.Add(user);
+            }
+
+            user.Name = NameBox.Text.Trim().ToUpperInvariant();
+            user.Pin = PasswordBox.Password;
+            user.Role = RoleBox.SelectedItem?.ToString() ?? "GARCOM";
+            RefreshStaffList(user);
+            Owner.SaveStore();
+            Status.Text = "";
+            Owner.SetStatus($"Funcionario salvo: {StaffNumber(user)} {user.Name} ({user.Role})");
+        }
+    }
 }

@@ -33,7 +33,9 @@ public partial class MainWindow
                  {
                      ("Criar mesas", ShowCreateTablesDialog), ("Buscar produto", ShowProductSearchDialog),
                      ("Produtos", ShowProductEditorDialog), ("Estoque", ShowStockDialog),
-                     ("Pagamento", ShowPaymentDialog), ("Transferir", ShowTransferDialog)
+                     ("Pagamento", ShowPaymentDialog), ("Transferir", ShowTransferDialog), ("Delivery", ShowDeliveryDialog),
+                     ("Clientes", ShowCustomersDialog), ("Usuarios", ShowUsersDialog), ("Equipe", ShowStaffDialog),
+                     ("Caixa", ShowCashDialog)
                  })
         {
             ButtonBar.Children.Add(ActionButton(label, (_, _) => open()));
