@@ -41,7 +41,7 @@ public partial class MainWindow
             countBox = new TextBox(),
             previewText = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 360 },
             status = new TextBlock { Foreground = RedText },
-            sn = this,
+            owner = this,
             dialog = dialog
         };
         state.startBox.TextChanged += state.OnStartChanged;
@@ -149,7 +149,7 @@ public partial class MainWindow
             totalUnitsValue = new TextBlock(),
             inventoryValue = new TextBlock(),
             table = new DataGrid { ItemsSource = sortedProducts, AutoGenerateColumns = false, IsReadOnly = true, Height = 440, Width = 560 },
-            vc = this,
+            owner = this,
             movementBox = new TextBox(),
             reasonBox = new TextBox()
         };

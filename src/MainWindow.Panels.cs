@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             table.Items.Refresh();
             SyncFieldsFromProduct(product);
             RefreshStockSummary();
-            vc.SaveStore();
+            owner.SaveStore();
         }
 
         public void ApplyStockMovement(decimal multiplier, string type)
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             var amount = ParseMoney(movementBox.Text, 0m);
             if (amount <= 0)
             {
-                vc.SetStatus("Informe uma quantidade maior que zero.");
+                owner.SetStatus("Informe uma quantidade maior que zero.");
                 movementBox.Focus();
                 movementBox.SelectAll();
                 return;
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             // drives the count negative; the Math.Max below only guards the inflow path.
             if (multiplier < 0 && amount > product.StockQuantity)
             {
-                vc.SetStatus($"Saida maior que o saldo de {product.Name}.");
+                owner.SetStatus($"Saida maior que o saldo de {product.Name}.");
                 movementBox.Focus();
                 movementBox.SelectAll();
                 return;
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 When = DateTime.Now
             });
             RefreshInventoryViews(product);
-            vc.SetStatus($"{type}: {product.Name} {amount:N0}. Saldo {product.StockQuantity:N0}");
+            owner.SetStatus($"{type}: {product.Name} {amount:N0}. Saldo {product.StockQuantity:N0}");
         }
 
         public void SaveStock_OnClick(object sender, RoutedEventArgs e)
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
                     When = DateTime.Now
                 });
                 RefreshInventoryViews(product);
-                vc.SetStatus($"Estoque atualizado: {product.Name} {product.StockQuantity:N0}");
+                owner.SetStatus($"Estoque atualizado: {product.Name} {product.StockQuantity:N0}");
             }
         }
 

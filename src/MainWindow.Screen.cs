@@ -359,7 +359,7 @@ public partial class MainWindow
         public TextBox countBox = null!;
         public TextBlock previewText = null!;
         public TextBlock status = null!;
-        public MainWindow sn = null!;
+        public MainWindow owner = null!;
         public Window dialog = null!;
     }
 }

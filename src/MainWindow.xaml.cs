@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             }
             // A negative result is taken to mean the whole range already exists, and nothing is
             // saved. Any other result is passed to SelectTable as the index to select.
-            int num = this.sn.CreateTablesRange(start, count);
+            int num = this.owner.CreateTablesRange(start, count);
             if (num < 0)
             {
                 this.status.Text = "Essas mesas ja existem.";
@@ -86,12 +86,12 @@ public partial class MainWindow : Window
             }
             // The store is saved before the board is redrawn and a table is selected, so the new
             // range is persisted even if the later UI steps throw.
-            this.sn.SaveStore();
-            this.sn.RefreshBoardForMode();
-            this.sn.SelectTable(num, toggleHighlight: false);
-            this.sn.TableBox.Focus();
-            this.sn.TableBox.SelectAll();
-            this.sn.SetStatus($"{count} mesa(s) configuradas. Se alguma ja existia, foi mantida.");
+            this.owner.SaveStore();
+            this.owner.RefreshBoardForMode();
+            this.owner.SelectTable(num, toggleHighlight: false);
+            this.owner.TableBox.Focus();
+            this.owner.TableBox.SelectAll();
+            this.owner.SetStatus($"{count} mesa(s) configuradas. Se alguma ja existia, foi mantida.");
             this.dialog.Close();
         }
 
@@ -856,7 +856,7 @@ public partial class MainWindow : Window
 
         public System.Windows.Controls.DataGrid table;
 
-        public MainWindow vc;
+        public MainWindow owner;
 
         public System.Windows.Controls.TextBox movementBox;
 
