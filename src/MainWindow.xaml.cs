@@ -33,9 +33,9 @@ public partial class MainWindow : Window
     {
         internal void UpdatePreview()
         {
-            int value = MainWindow.ParseInt(this.startBox.Text, 0);
-            int value2 = MainWindow.ParseInt(this.countBox.Text, 0);
-            if (value <= 0 || value2 <= 0)
+            int start = MainWindow.ParseInt(this.startBox.Text, 0);
+            int count = MainWindow.ParseInt(this.countBox.Text, 0);
+            if (start <= 0 || count <= 0)
             {
                 this.previewText.Text = "Digite numeros validos para ver quais mesas serao criadas.";
             }
@@ -43,8 +43,8 @@ public partial class MainWindow : Window
             {
                 // The last table is start + count - 1. For example, start 10 and count 5 gives
                 // tables 10 to 14, shown padded to six digits as 000010 to 000014.
-                int num = value + value2 - 1;
-                this.previewText.Text = $"Serao criadas as mesas {value:000000} ate {num:000000}. Mesas que ja existem serao mantidas.";
+                int last = start + count - 1;
+                this.previewText.Text = $"Serao criadas as mesas {start:000000} ate {last:000000}. Mesas que ja existem serao mantidas.";
             }
         }
 
@@ -78,8 +78,8 @@ public partial class MainWindow : Window
             }
             // A negative result is taken to mean the whole range already exists, and nothing is
             // saved. Any other result is passed to SelectTable as the index to select.
-            int num = this.owner.CreateTablesRange(start, count);
-            if (num < 0)
+            int index = this.owner.CreateTablesRange(start, count);
+            if (index < 0)
             {
                 this.status.Text = "Essas mesas ja existem.";
                 return;
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             // range is persisted even if the later UI steps throw.
             this.owner.SaveStore();
             this.owner.RefreshBoardForMode();
-            this.owner.SelectTable(num, toggleHighlight: false);
+            this.owner.SelectTable(index, toggleHighlight: false);
             this.owner.TableBox.Focus();
             this.owner.TableBox.SelectAll();
             this.owner.SetStatus($"{count} mesa(s) configuradas. Se alguma ja existia, foi mantida.");
@@ -125,11 +125,11 @@ public partial class MainWindow : Window
 
         internal void Confirm()
         {
-            decimal value = MainWindow.ParseMoney(this.amountBox.Text, 0m);
+            decimal amount = MainWindow.ParseMoney(this.amountBox.Text, 0m);
             // The amount must be above zero and no more than the remaining balance. Unreadable
             // text parses to 0, so it fails the first test. For example, with a balance of 50,00
             // an entry of 60,00 is refused.
-            if (value <= 0m || value > this.balance)
+            if (amount <= 0m || amount > this.balance)
             {
                 this.message.Text = "Valor invalido para o saldo.";
                 this.message.Foreground = MainWindow.RedText;
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             {
                 Payer = (string.IsNullOrWhiteSpace(this.payerBox.Text) ? $"Cliente {this.owner.Payments.Count + 1}" : this.payerBox.Text.Trim()),
                 Method = (this.methods.SelectedItem?.ToString() ?? "PIX"),
-                Amount = value,
+                Amount = amount,
                 When = DateTime.Now
             };
             // A true DialogResult tells the caller to read result. Escape sets false and leaves
@@ -311,16 +311,16 @@ public partial class MainWindow : Window
 
         internal void UpdateMargin()
         {
-            decimal num = MainWindow.ParseMoney(this.costBox.Text, 0m);
-            decimal num2 = MainWindow.ParseMoney(this.priceBox.Text, 0m);
-            decimal num3 = num2 - num;
+            decimal cost = MainWindow.ParseMoney(this.costBox.Text, 0m);
+            decimal price = MainWindow.ParseMoney(this.priceBox.Text, 0m);
+            decimal profit = price - cost;
             // The margin is taken over the sale price, not the cost. Cost 6,00 and price 10,00
             // give a profit of 4,00 and a margin of 40,00%. A price of zero shows a 0% margin
             // instead of dividing by zero.
-            decimal num4 = ((num2 > 0m) ? (num3 / num2 * 100m) : 0m);
-            this.marginText.Text = $"Lucro un.: {MainWindow.Money(num3)}  |  Margem: {num4:N2}%";
+            decimal margin = ((price > 0m) ? (profit / price * 100m) : 0m);
+            this.marginText.Text = $"Lucro un.: {MainWindow.Money(profit)}  |  Margem: {margin:N2}%";
             // The colour is red for a loss, grey for break-even and green for a profit.
-            this.marginText.Foreground = ((num3 < 0m) ? MainWindow.RedText : ((num3 == 0m) ? MainWindow.Solid("#667684") : MainWindow.GreenText));
+            this.marginText.Foreground = ((profit < 0m) ? MainWindow.RedText : ((profit == 0m) ? MainWindow.Solid("#667684") : MainWindow.GreenText));
         }
 
         internal void StartNewProduct()
@@ -384,10 +384,10 @@ public partial class MainWindow : Window
             // Codes are compared as six-digit strings, so "42" becomes "000042". A blank code
             // takes the next free code. Saving under an existing code overwrites that product
             // instead of adding one.
-            string text = (string.IsNullOrWhiteSpace(this.codeBox.Text) ? this.owner.NextProductCode() : this.codeBox.Text.Trim().PadLeft(6, '0'));
+            string code = (string.IsNullOrWhiteSpace(this.codeBox.Text) ? this.owner.NextProductCode() : this.codeBox.Text.Trim().PadLeft(6, '0'));
             // The name is stored uppercased, and a name that is blank after trimming is refused.
-            string text2 = this.nameBox.Text.Trim().ToUpperInvariant();
-            if (string.IsNullOrWhiteSpace(text2))
+            string name = this.nameBox.Text.Trim().ToUpperInvariant();
+            if (string.IsNullOrWhiteSpace(name))
             {
                 this.statusText.Foreground = MainWindow.RedText;
                 this.statusText.Text = "Informe o nome do produto.";
@@ -396,23 +396,23 @@ public partial class MainWindow : Window
             }
             // The group is read from the combo's text, so a typed name that is not in the list is
             // accepted. Blank falls back to GERAL.
-            string text3 = (this.groupBox.Text ?? "").Trim().ToUpperInvariant();
-            if (string.IsNullOrWhiteSpace(text3))
+            string category = (this.groupBox.Text ?? "").Trim().ToUpperInvariant();
+            if (string.IsNullOrWhiteSpace(category))
             {
-                text3 = "GERAL";
+                category = "GERAL";
             }
             // The fallback of -1 makes unreadable text fail the check instead of silently becoming
             // zero. An explicit 0,00 is still allowed.
-            decimal num = MainWindow.ParseMoney(this.costBox.Text, decimal.MinusOne);
-            if (num < 0m)
+            decimal cost = MainWindow.ParseMoney(this.costBox.Text, decimal.MinusOne);
+            if (cost < 0m)
             {
                 this.statusText.Foreground = MainWindow.RedText;
                 this.statusText.Text = "Informe um preco de compra valido.";
                 MainWindow.FocusAndSelect(this.costBox);
                 return false;
             }
-            decimal num2 = MainWindow.ParseMoney(this.priceBox.Text, decimal.MinusOne);
-            if (num2 < 0m)
+            decimal price = MainWindow.ParseMoney(this.priceBox.Text, decimal.MinusOne);
+            if (price < 0m)
             {
                 this.statusText.Foreground = MainWindow.RedText;
                 this.statusText.Text = "Informe um preco de venda valido.";
@@ -421,45 +421,45 @@ public partial class MainWindow : Window
             }
             // A new group is added to the owner's categories, and the combo's items are rebuilt so
             // the new name appears next time.
-            if (this.owner.Categories.All((CategoryTile item) => !string.Equals(item.Name, text3, StringComparison.OrdinalIgnoreCase)))
+            if (this.owner.Categories.All((CategoryTile item) => !string.Equals(item.Name, category, StringComparison.OrdinalIgnoreCase)))
             {
-                this.owner.Categories.Add(new CategoryTile(text3));
+                this.owner.Categories.Add(new CategoryTile(category));
                 this.groupBox.ItemsSource = (from item in this.owner.Categories
                                              select item.Name).ToList();
             }
             // Products are matched by exact code, which is already padded, so "000042" matches
             // only an identical code.
-            ProductTile item2 = this.owner.Products.FirstOrDefault((ProductTile item) => item.Code == text);
-            if (item2 == null)
+            ProductTile product = this.owner.Products.FirstOrDefault((ProductTile item) => item.Code == code);
+            if (product == null)
             {
-                item2 = new ProductTile();
-                this.owner.Products.Add(item2);
+                product = new ProductTile();
+                this.owner.Products.Add(product);
             }
-            item2.Code = text;
-            item2.Name = text2;
-            item2.Category = text3;
-            item2.CostPrice = num;
-            item2.Price = num2;
+            product.Code = code;
+            product.Name = name;
+            product.Category = category;
+            product.CostPrice = cost;
+            product.Price = price;
             // Stock and minimum are read with the money parser. Unreadable text becomes 0 with no
             // error.
-            item2.StockQuantity = MainWindow.ParseMoney(this.stockBox.Text, 0m);
-            item2.MinimumStock = MainWindow.ParseMoney(this.minBox.Text, 0m);
+            product.StockQuantity = MainWindow.ParseMoney(this.stockBox.Text, 0m);
+            product.MinimumStock = MainWindow.ParseMoney(this.minBox.Text, 0m);
             // With no sector selected, the sector defaults to COZINHA.
-            item2.Sector = (this.sectorBox.SelectedItem?.ToString() ?? "COZINHA");
-            item2.IsPizza = (this.pizzaBox.IsChecked == true);
-            item2.Active = (this.activeBox.IsChecked == true);
+            product.Sector = (this.sectorBox.SelectedItem?.ToString() ?? "COZINHA");
+            product.IsPizza = (this.pizzaBox.IsChecked == true);
+            product.Active = (this.activeBox.IsChecked == true);
             // The main product list is refreshed before the editor list reselects the saved item.
             // The main filter then runs, and only after that is the store saved.
             this.owner.ProductsList.Items.Refresh();
-            this.RefreshList(item2);
+            this.RefreshList(product);
             this.owner.FilterProducts();
             this.owner.SaveStore();
             this.statusText.Foreground = MainWindow.GreenText;
-            this.statusText.Text = "Produto salvo: " + item2.Name;
-            this.formTitle.Text = item2.Name;
-            this.formSubtitle.Text = $"{item2.Code}  |  {item2.Category}  |  venda {item2.PriceText}  |  {item2.ProfitMarginText}";
+            this.statusText.Text = "Produto salvo: " + product.Name;
+            this.formTitle.Text = product.Name;
+            this.formSubtitle.Text = $"{product.Code}  |  {product.Category}  |  venda {product.PriceText}  |  {product.ProfitMarginText}";
             this.UpdateMargin();
-            this.owner.SetStatus("Produto salvo: " + item2.Code + " " + item2.Name);
+            this.owner.SetStatus("Produto salvo: " + product.Code + " " + product.Name);
             return true;
         }
 
@@ -740,10 +740,10 @@ public partial class MainWindow : Window
             // digits. With three orders it becomes D00004.
             string number = $"D{this.owner.DeliveryTiles.Count + 1:00000}";
             // An unreadable fee counts as 0, so no fee line is added.
-            decimal value = MainWindow.ParseMoney(this.feeBox.Text, 0m);
+            decimal fee = MainWindow.ParseMoney(this.feeBox.Text, 0m);
             string cpf = this.cpfBox.Text.Trim();
-            string text = this.districtBox.Text.Trim();
-            TableTile tableTile = new TableTile
+            string district = this.districtBox.Text.Trim();
+            TableTile order = new TableTile
             {
                 Number = number,
                 Kind = "DELIVERY",
@@ -752,30 +752,30 @@ public partial class MainWindow : Window
                 CustomerCpf = cpf,
                 Phone = this.phoneBox.Text.Trim(),
                 Address = this.addressBox.Text.Trim(),
-                District = text,
-                Detail = (string.IsNullOrWhiteSpace(text) ? this.orderType : (this.orderType + " " + text)),
+                District = district,
+                Detail = (string.IsNullOrWhiteSpace(district) ? this.orderType : (this.orderType + " " + district)),
                 Driver = (this.driverBox.SelectedItem?.ToString() ?? ""),
                 Notes = this.notesBox.Text.Trim()
             };
             // A fee line is added only for a positive fee, and the order total starts as that fee.
-            if (value > 0m)
+            if (fee > 0m)
             {
-                tableTile.Lines.Add(new TicketLine
+                order.Lines.Add(new TicketLine
                 {
                     Code = "000020",
                     Name = "TAXA ENTREGA",
                     Quantity = 1m,
-                    UnitPrice = value,
+                    UnitPrice = fee,
                     Sector = "BALCAO"
                 });
-                tableTile.Total = value;
+                order.Total = fee;
             }
-            this.owner.DeliveryTiles.Add(tableTile);
+            this.owner.DeliveryTiles.Add(order);
             // CustomerName is never blank at this point because the default above always applies,
             // so the customer record is always upserted.
-            if (!string.IsNullOrWhiteSpace(tableTile.CustomerName))
+            if (!string.IsNullOrWhiteSpace(order.CustomerName))
             {
-                this.owner.UpsertCustomerRecord(tableTile.CustomerCpf, tableTile.CustomerName, tableTile.Phone, tableTile.Address, tableTile.District, tableTile.Notes);
+                this.owner.UpsertCustomerRecord(order.CustomerCpf, order.CustomerName, order.Phone, order.Address, order.District, order.Notes);
             }
             this.owner.SaveStore();
             // The mode is switched to Delivery before the board is refreshed, so the board lists
@@ -788,8 +788,8 @@ public partial class MainWindow : Window
             {
                 // Only the PEQUENO size sets the size flag. A print failure still leaves the order
                 // created and saved, and the status reports only that the printer was unavailable.
-                bool num = this.owner.TryPrintTextToDefaultPrinter(this.owner.BuildDeliveryPrintText(tableTile, text, this.printSize), "Pedido " + tableTile.Number, this.printSize == "PEQUENO", "", "");
-                this.owner.SetStatus(num ? ("Delivery criado e impresso: " + number) : ("Delivery criado: " + number + ". Impressora padrao indisponivel."));
+                bool printed = this.owner.TryPrintTextToDefaultPrinter(this.owner.BuildDeliveryPrintText(order, district, this.printSize), "Pedido " + order.Number, this.printSize == "PEQUENO", "", "");
+                this.owner.SetStatus(printed ? ("Delivery criado e impresso: " + number) : ("Delivery criado: " + number + ". Impressora padrao indisponivel."));
             }
             else
             {
