@@ -215,12 +215,12 @@ public partial class MainWindow
         var dialog = NewDialog("Transferir comanda");
         var panel = new TableTransferPanel
         {
-            current = SelectedBoard!,
+            Current = SelectedBoard!,
             SourceDetails = new StackPanel { Width = 340 },
             SourceList = new ListBox { Height = 360, Width = 240 },
             DestinationList = new ListBox { Height = 360, Width = 240 },
             SelectedDestination = new TextBlock { TextWrapping = TextWrapping.Wrap },
-            transferBoards = SortedTables().Concat(DeliveryTiles).ToList(),
+            TransferBoards = SortedTables().Concat(DeliveryTiles).ToList(),
             Owner = this,
             Dialog = dialog
         };
@@ -230,9 +230,9 @@ public partial class MainWindow
         // The source list's PreviewKeyDown handles Enter first; the window's handler sits on the
         // bubbling KeyDown, so it sees only the Enter that no control has taken.
         panel.SourceList.PreviewKeyDown += panel.SourceList_OnPreviewKeyDown;
-        dialog.KeyDown += panel.TransferDialog_OnPreviewKeyDown;
+        dialog.KeyDown += panel.Dialog_OnKeyDown;
         dialog.Loaded += panel.Dialog_OnLoaded;
-        var sources = panel.transferBoards.Where(board => board.Lines.Count > 0).ToList();
+        var sources = panel.TransferBoards.Where(board => board.Lines.Count > 0).ToList();
         panel.SourceList.ItemsSource = sources;
         panel.SourceList.SelectedItem = sources.FirstOrDefault(panel.BoardIsCurrent);
         panel.RefreshSourceDetails();
@@ -296,21 +296,21 @@ public partial class MainWindow
         var dialog = NewDialog("Clientes");
         var panel = new CustomerEditorPanel
         {
-            cpfBox = new TextBox(),
+            CpfBox = new TextBox(),
             NameBox = new TextBox(),
-            phoneBox = new TextBox(),
+            PhoneBox = new TextBox(),
             AddressBox = new TextBox(),
             DistrictBox = new TextBox(),
-            notesBox = new TextBox(),
-            customersList = new ListBox { ItemsSource = Customers, Height = 420, Width = 340 },
+            NotesBox = new TextBox(),
+            CustomersList = new ListBox { ItemsSource = Customers, Height = 420, Width = 340 },
             Owner = this
         };
-        panel.customersList.SelectionChanged += panel.CustomersList_OnSelectionChanged;
-        var form = Stack(Labeled("CPF", panel.cpfBox), Labeled("Nome", panel.NameBox), Labeled("Telefone", panel.phoneBox),
-            Labeled("Endereco", panel.AddressBox), Labeled("Bairro", panel.DistrictBox), Labeled("Observacoes", panel.notesBox),
+        panel.CustomersList.SelectionChanged += panel.CustomersList_OnSelectionChanged;
+        var form = Stack(Labeled("CPF", panel.CpfBox), Labeled("Nome", panel.NameBox), Labeled("Telefone", panel.PhoneBox),
+            Labeled("Endereco", panel.AddressBox), Labeled("Bairro", panel.DistrictBox), Labeled("Observacoes", panel.NotesBox),
             Row(ActionButton("Novo", panel.NewCustomer_OnClick), ActionButton("Salvar", panel.SaveCustomer_OnClick)));
         form.Width = 340;
-        dialog.Content = Row(Stack(panel.customersList), form);
+        dialog.Content = Row(Stack(panel.CustomersList), form);
         dialog.ShowDialog();
     }
 
@@ -375,9 +375,9 @@ public partial class MainWindow
             TotalText = new TextBlock { FontSize = 20, FontWeight = FontWeights.Bold, Text = Money(_cashTotal) },
             List = new ListBox { ItemsSource = CashMovements, Height = 300, Width = 460 }
         };
-        panel.Close = ActionButton(IsCashOpen() ? "F10 Fechar caixa" : "F10 Abrir caixa", panel.CloseCash_OnClick);
+        panel.CloseButton = ActionButton(IsCashOpen() ? "F10 Fechar caixa" : "F10 Abrir caixa", panel.CloseCash_OnClick);
         dialog.Content = Stack(panel.TotalText, Labeled("Valor", panel.AmountBox), Labeled("Motivo", panel.ReasonBox),
-            Row(ActionButton("Entrada", panel.Entry_OnClick), ActionButton("Retirada", panel.Withdraw_OnClick), panel.Close),
+            Row(ActionButton("Entrada", panel.Entry_OnClick), ActionButton("Retirada", panel.Withdraw_OnClick), panel.CloseButton),
             panel.List);
         dialog.ShowDialog();
     }

@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         public TextBox AmountBox { get; set; } = null!;
         public TextBox ReasonBox { get; set; } = null!;
         public TextBlock TotalText { get; set; } = null!;
-        public Button Close { get; set; } = null!;
+        public Button CloseButton { get; set; } = null!;
         public ListBox List { get; set; } = null!;
 
         public void RecordCashMovement(decimal multiplier, string type)
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
 
             TotalText.Text = Money(Owner._cashTotal);
             // The button text is chosen after the toggle, so it reflects the new state.
-            Close.Content = Owner.IsCashOpen() ? "F10 Fechar caixa" : "F10 Abrir caixa";
+            CloseButton.Content = Owner.IsCashOpen() ? "F10 Fechar caixa" : "F10 Abrir caixa";
             List.Items.Refresh();
         }
     }
@@ -324,19 +324,19 @@ public partial class MainWindow : Window
 
     private sealed class TableTransferPanel
     {
-        public TableTile current { get; set; } = null!;
+        public TableTile Current { get; set; } = null!;
         public StackPanel SourceDetails { get; set; } = null!;
         public ListBox SourceList { get; set; } = null!;
         public ListBox DestinationList { get; set; } = null!;
         public TextBlock SelectedDestination { get; set; } = null!;
-        public List<TableTile> transferBoards { get; set; } = null!;
+        public List<TableTile> TransferBoards { get; set; } = null!;
         public MainWindow Owner { get; set; } = null!;
         public Window Dialog { get; set; } = null!;
         public Button TransferButton { get; set; } = null!;
 
         public bool BoardIsCurrent(TableTile board)
         {
-            return board == current;
+            return board == Current;
         }
 
         public void RefreshSourceDetails()
@@ -436,7 +436,7 @@ public partial class MainWindow : Window
 
             // The source itself, boards with a received payment, and finished, delivered or
             // cancelled boards are never offered as destinations.
-            var targets = transferBoards
+            var targets = TransferBoards
                 .Where(table => table != source &&
                                 !HasReceivedPayment(table) &&
                                 table.Status is not "FINALIZADO" and not "ENTREGUE" and not "CANCELADO")
@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         /// Enter anywhere in the dialog acts as the transfer button, including when nothing valid
         /// is selected; the click handler then reports the missing selection.
         /// </summary>
-        public void TransferDialog_OnPreviewKeyDown(object sender, KeyEventArgs args)
+        public void Dialog_OnKeyDown(object sender, KeyEventArgs args)
         {
             if (args.Key != Key.Enter)
             {
@@ -521,28 +521,28 @@ public partial class MainWindow : Window
 
     private sealed class CustomerEditorPanel
     {
-        public TextBox cpfBox { get; set; } = null!;
+        public TextBox CpfBox { get; set; } = null!;
         public TextBox NameBox { get; set; } = null!;
-        public TextBox phoneBox { get; set; } = null!;
+        public TextBox PhoneBox { get; set; } = null!;
         public TextBox AddressBox { get; set; } = null!;
         public TextBox DistrictBox { get; set; } = null!;
-        public TextBox notesBox { get; set; } = null!;
-        public ListBox customersList { get; set; } = null!;
+        public TextBox NotesBox { get; set; } = null!;
+        public ListBox CustomersList { get; set; } = null!;
         public MainWindow Owner { get; set; } = null!;
 
         public void LoadCustomer(CustomerRecord customer)
         {
-            cpfBox.Text = customer.Cpf;
+            CpfBox.Text = customer.Cpf;
             NameBox.Text = customer.Name;
-            phoneBox.Text = customer.Phone;
+            PhoneBox.Text = customer.Phone;
             AddressBox.Text = customer.Address;
             DistrictBox.Text = customer.District;
-            notesBox.Text = customer.Notes;
+            NotesBox.Text = customer.Notes;
         }
 
         public void CustomersList_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (customersList.SelectedItem is CustomerRecord customer)
+            if (CustomersList.SelectedItem is CustomerRecord customer)
             {
                 LoadCustomer(customer);
             }
@@ -550,15 +550,15 @@ public partial class MainWindow : Window
 
         public void NewCustomer_OnClick(object sender, RoutedEventArgs e)
         {
-            cpfBox.Text = "";
+            CpfBox.Text = "";
             NameBox.Text = "";
-            phoneBox.Text = "";
+            PhoneBox.Text = "";
             AddressBox.Text = "";
             DistrictBox.Text = "";
-            notesBox.Text = "";
+            NotesBox.Text = "";
             // Clearing the selection means the next save goes through the upsert as a new record
             // rather than editing the one that was shown.
-            customersList.SelectedItem = null;
+            CustomersList.SelectedItem = null;
             NameBox.Focus();
         }
 
@@ -567,12 +567,12 @@ public partial class MainWindow : Window
             // A blank name is saved as CLIENTE, and names are stored upper-cased with invariant
             // rules.
             var savedName = string.IsNullOrWhiteSpace(NameBox.Text) ? "CLIENTE" : NameBox.Text.Trim().ToUpperInvariant();
-            var saved = Owner.UpsertCustomerRecord(cpfBox.Text.Trim(), savedName, phoneBox.Text.Trim(),
-                AddressBox.Text.Trim(), DistrictBox.Text.Trim(), notesBox.Text.Trim());
-            customersList.Items.Refresh();
+            var saved = Owner.UpsertCustomerRecord(CpfBox.Text.Trim(), savedName, PhoneBox.Text.Trim(),
+                AddressBox.Text.Trim(), DistrictBox.Text.Trim(), NotesBox.Text.Trim());
+            CustomersList.Items.Refresh();
             // The list is refreshed before reselecting, so a newly inserted record can be found
             // and selected.
-            customersList.SelectedItem = saved;
+            CustomersList.SelectedItem = saved;
             Owner.SaveStore();
             Owner.SetStatus($"Cliente salvo: {saved.Name}");
         }
