@@ -536,33 +536,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ProductEditorFilter
-    {
-        public string query;
-
-        internal bool Matches(MainWindow.ProductTile product)
-        {
-            return string.IsNullOrWhiteSpace(this.query) || product.Code.Contains(this.query, StringComparison.OrdinalIgnoreCase) || product.Name.Contains(this.query, StringComparison.OrdinalIgnoreCase) || product.Category.Contains(this.query, StringComparison.OrdinalIgnoreCase);
-        }
-    }
-
-    private sealed class ProductSaveLookup
-    {
-        public string category;
-
-        public string code;
-
-        internal bool IsOtherCategory(MainWindow.CategoryTile item)
-        {
-            return !string.Equals(item.Name, this.category, StringComparison.OrdinalIgnoreCase);
-        }
-
-        internal bool HasCode(MainWindow.ProductTile item)
-        {
-            return item.Code == this.code;
-        }
-    }
-
     private sealed class UsersDialogState
     {
         public System.Windows.Controls.TextBox nameBox;
@@ -641,16 +614,6 @@ public partial class MainWindow : Window
             this.usersList.Items.Refresh();
             this.owner.SaveStore();
             this.owner.SetStatus("Usuario salvo: " + userAccount.Name);
-        }
-    }
-
-    private sealed class UserNameLookup
-    {
-        public string name;
-
-        internal bool HasName(MainWindow.UserAccount item)
-        {
-            return item.Name == this.name;
         }
     }
 
